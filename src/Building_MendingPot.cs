@@ -376,13 +376,11 @@ namespace LANDALIO.MendingPot
         public override string GetInspectString()
         {
             string baseString = base.GetInspectString();
-            // 0.5f is a literal here that equals TatteredThreshold's value. It is not read from
-            // that constant.
             string mendingInfo = "LANDALIO_MP_Inspect".Translate(
                 MendingPotUtility.RepairPointsPerPlasteel.ToString(),
                 MendingPotUtility.RepairPointsPerCycle.ToString(),
                 repairPointsStored.ToString("0.#"),
-                0.5f.ToStringPercent());
+                MendingPotUtility.TatteredThreshold.ToStringPercent());
 
             if (HasOccupant)
                 mendingInfo += "\n" + "LANDALIO_MP_InspectOccupied".Translate(Occupant.LabelShort, repairStepsRemaining);

@@ -55,13 +55,13 @@ namespace LANDALIO.MendingPot
 
     public class MendingPotSettings : ModSettings
     {
-        public int repairPointsPerPlasteel = 5;
-        public int repairPointsPerCycle = 5;
+        public int repairPointsPerPlasteel = MendingPotUtility.DefaultRepairPointsPerPlasteel;
+        public int repairPointsPerCycle = MendingPotUtility.DefaultRepairPointsPerCycle;
 
         public override void ExposeData()
         {
-            Scribe_Values.Look(ref repairPointsPerPlasteel, "repairPointsPerPlasteel", 5);
-            Scribe_Values.Look(ref repairPointsPerCycle, "repairPointsPerCycle", 5);
+            Scribe_Values.Look(ref repairPointsPerPlasteel, "repairPointsPerPlasteel", MendingPotUtility.DefaultRepairPointsPerPlasteel);
+            Scribe_Values.Look(ref repairPointsPerCycle, "repairPointsPerCycle", MendingPotUtility.DefaultRepairPointsPerCycle);
             // Clamps after both loading and saving, so values edited outside the slider ranges are
             // brought back within 1–20 and 1–50.
             repairPointsPerPlasteel = Mathf.Clamp(repairPointsPerPlasteel, 1, 20);
