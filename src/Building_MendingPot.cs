@@ -352,11 +352,11 @@ namespace LANDALIO.MendingPot
             if (!canUse)
             {
                 yield return new FloatMenuOption(
-                    (string)("LANDALIO_MP_UseFloatMenu".Translate() + ": " + failReason), null);
+                    "LANDALIO_MP_UseFloatMenu".Translate() + ": " + failReason, null);
                 yield break;
             }
 
-            yield return new FloatMenuOption((string)"LANDALIO_MP_UseFloatMenu".Translate(), delegate
+            yield return new FloatMenuOption("LANDALIO_MP_UseFloatMenu".Translate(), delegate
             {
                 Job job = JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("LANDALIO_MP_UseMendingPot"), this);
                 // The step count is fixed when the order is given. The job driver later passes it
@@ -402,8 +402,8 @@ namespace LANDALIO.MendingPot
                     autoUseOnTattered = !autoUseOnTattered;
                 },
                 icon = TexCommand.ForbidOpen,
-                defaultLabel = (string)"LANDALIO_MP_AutoExecuteGizmo".Translate(),
-                defaultDesc = (string)"LANDALIO_MP_AutoExecuteGizmoDesc".Translate(),
+                defaultLabel = "LANDALIO_MP_AutoExecuteGizmo".Translate(),
+                defaultDesc = "LANDALIO_MP_AutoExecuteGizmoDesc".Translate(),
                 isActive = (() => autoUseOnTattered)
             };
         }
