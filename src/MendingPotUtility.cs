@@ -39,14 +39,12 @@ namespace LANDALIO.MendingPot
 
         public static bool HasAnyDamagedApparel(Pawn pawn)
         {
-            Apparel apparel;
-            return TryFindMostDamagedApparel(pawn, 1f, out apparel);
+            return TryFindMostDamagedApparel(pawn, 1f, out _);
         }
 
         public static bool HasTatteredApparel(Pawn pawn)
         {
-            Apparel apparel;
-            return TryFindMostDamagedApparel(pawn, TatteredThreshold, out apparel);
+            return TryFindMostDamagedApparel(pawn, TatteredThreshold, out _);
         }
 
         /// <summary>

@@ -41,15 +41,13 @@ namespace LANDALIO.MendingPot
         public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false)
         {
             var pot = t as Building_MendingPot;
-            string failReason;
-            return pot != null && pot.autoUseOnTattered && MendingPotUtility.CanUsePot(pawn, pot, true, out failReason);
+            return pot != null && pot.autoUseOnTattered && MendingPotUtility.CanUsePot(pawn, pot, true, out _);
         }
 
         public override Job JobOnThing(Pawn pawn, Thing t, bool forced = false)
         {
             var pot = t as Building_MendingPot;
-            string failReason;
-            if (pot == null || !MendingPotUtility.CanUsePot(pawn, pot, true, out failReason)) return null;
+            if (pot == null || !MendingPotUtility.CanUsePot(pawn, pot, true, out _)) return null;
 
             Job job = JobMaker.MakeJob(UseJobDef, pot);
             // The count covers every damaged item, not only the tattered ones.
